@@ -1,5 +1,4 @@
 // The calling program's part: prints as many fetches as asked (1 by default) or a test result.
-//   cd src && dotnet run --file ../examples/FetchSN.cs -- [count | test <code>]
 #:project ../src/SNReader.csproj
 using Dalbera.MES.SN.Util;
 

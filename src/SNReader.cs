@@ -159,7 +159,7 @@ namespace Dalbera.MES.SN.Util
 
                 string strValue = xmlPort.InnerText;
 
-                int.TryParse(strValue, out strPort);
+                strPort = int.TryParse(strValue, out int port) ? port : strPort;
             }
             catch
             {

@@ -17,6 +17,9 @@ namespace Dalbera.MES.SN.Util.Tests
             Check(0, "A2", reader.FetchNextSN());
             Check(1, "", reader.FetchNextSN());
             Assert.Equal(new[] { "Barcode:\t[A1]\t烧录成功!", "Barcode:\t[A2]\t烧录成功!" }, await server);
+
+            Serve(Listen(10085, "x"), "A3");
+            Check(0, "A3", new SNReader().FetchNextSN());
         }
 
         [Fact]
@@ -50,12 +53,12 @@ namespace Dalbera.MES.SN.Util.Tests
             Assert.Equal(sn, result.SN);
         }
 
-        static TcpListener Listen()
+        static TcpListener Listen(int port = 0, string portText = null)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            File.WriteAllText("SNReader.xml", $"<Config><IP>127.0.0.1</IP><Port>{port}</Port></Config>");
+            portText ??= ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            File.WriteAllText("SNReader.xml", $"<Config><IP>127.0.0.1</IP><Port>{portText}</Port></Config>");
             return listener;
         }
 
