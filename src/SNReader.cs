@@ -62,9 +62,7 @@ namespace Dalbera.MES.SN.Util
                         result.Result = 2;
                         return result;
                     }
-                    string reqMsg = "REQUEST";
-
-                    messager.SendMessage(new ScsTextMessage(reqMsg));
+                    messager.SendMessage(new ScsTextMessage("REQUEST"));
 
                     ScsTextMessage recvMsg = messager.ReceiveMessage<ScsTextMessage>();
                     // An empty reply to REQUEST means the server has no serial number to give,
@@ -137,7 +135,7 @@ namespace Dalbera.MES.SN.Util
 
             replyMsg.Text = "Barcode:\t[" + message.Text + "]\t烧录成功!";
 
-            ((IMessenger)client).SendMessage(replyMsg);
+            client.SendMessage(replyMsg);
         }
 
         private IpConfig GetIpConfig()
@@ -157,9 +155,7 @@ namespace Dalbera.MES.SN.Util
 
                 strIp = xmlHost.InnerText;
 
-                string strValue = xmlPort.InnerText;
-
-                strPort = int.TryParse(strValue, out int port) ? port : strPort;
+                strPort = int.TryParse(xmlPort.InnerText, out int port) ? port : strPort;
             }
             catch
             {
