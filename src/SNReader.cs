@@ -141,7 +141,7 @@ namespace Dalbera.MES.SN.Util
         private IpConfig GetIpConfig()
         {
             string strIp = "127.0.0.1";
-            int strPort = 10085;
+            int port = 10085;
 
             try
             {
@@ -155,7 +155,7 @@ namespace Dalbera.MES.SN.Util
 
                 strIp = xmlHost.InnerText;
 
-                strPort = int.TryParse(xmlPort.InnerText, out int port) ? port : strPort;
+                port = int.TryParse(xmlPort.InnerText, out int value) ? value : port;
             }
             catch
             {
@@ -165,7 +165,7 @@ namespace Dalbera.MES.SN.Util
             return new IpConfig
             {
                 IP = strIp,
-                Port = strPort
+                Port = port
             };
         }
     }
