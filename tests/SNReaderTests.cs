@@ -62,14 +62,14 @@ namespace Dalbera.MES.SN.Util.Tests
             return listener;
         }
 
-        // Replies to each REQUEST in turn, then closes; returns the other texts it got till a second's silence.
+        // Replies to each REQUEST in turn, then closes; returns the other texts it got till a second's silence after the last reply.
         static Task<List<string>> Serve(TcpListener listener, params string[] replies)
         {
             return Task.Run(() =>
             {
                 var received = new List<string>();
                 using var client = listener.AcceptTcpClient();
-                client.ReceiveTimeout = 1000;
+                client.ReceiveTimeout = 10000;
                 var reader = new BinaryReader(client.GetStream());
                 var writer = new BinaryWriter(client.GetStream());
                 int next = 0;
@@ -80,6 +80,7 @@ namespace Dalbera.MES.SN.Util.Tests
                         if (text == "REQUEST")
                         {
                             writer.Write(replies[next++]);
+                            client.ReceiveTimeout = next < replies.Length ? 10000 : 1000;
                         }
                         else
                         {
